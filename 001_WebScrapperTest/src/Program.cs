@@ -9,7 +9,7 @@ namespace WebScrapper.Test
         static void Main(string[] args)
         {
             // The verbatim string keeps the backslash in 'D:\' literal.
-            String src = @"DownloadFile('http://downloads.example/Content/TOOLKIT/Toolkit.zip', 'D:\')";
+            string src = @"DownloadFile('http://downloads.example/Content/TOOLKIT/Toolkit.zip', 'D:\')";
             Scrapper scrap = new Scrapper();
                         scrap.Single(src);
                         src = scrap.Single(src);

@@ -19,7 +19,7 @@ namespace WebScrapper
         /// <value>
         /// The prefix.
         /// </value>
-        public string Prefix = String.Empty;
+        public string Prefix = string.Empty;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="DepthKey"/> class.
@@ -36,7 +36,7 @@ namespace WebScrapper
         {
             get
             {
-                if (!String.IsNullOrEmpty(Prefix))
+                if (!string.IsNullOrEmpty(Prefix))
                 {
                     // With prefix "1_2" and Counter 3 this gives "1_2_3"; with an empty or null
                     // prefix it gives just "3".
@@ -57,7 +57,7 @@ namespace WebScrapper
         /// Gets the previous.
         /// </summary>
         /// <param name="str">The string.</param>
-        public static String GetPrevious(string str)
+        public static string GetPrevious(string str)
         {            
                 // Drops three trailing segments, then decrements the counter that is now last. For
                 // example, "0_1_2_3_4" becomes "0_1", whose last counter 1 gives the result "0_0".
@@ -67,7 +67,7 @@ namespace WebScrapper
                 int counter = GetLastCounter(str);
                 counter--;
                 str = RemoveCounter(str);
-                if (!String.IsNullOrEmpty(str)&&counter>=0)
+                if (!string.IsNullOrEmpty(str)&&counter>=0)
                 {
                     str += "_";
                 }
@@ -87,7 +87,7 @@ namespace WebScrapper
         /// Gets the sibling.
         /// </summary>
         /// <param name="str">The string.</param>
-        public static String GetSibling(string str)
+        public static string GetSibling(string str)
         {
             // Drops one segment, then decrements the new last counter. For example, "0_1_2" gives
             // "0_0".
@@ -95,7 +95,7 @@ namespace WebScrapper
             int counter = GetLastCounter(str);
             counter--;
             str = RemoveCounter(str);
-            if (!String.IsNullOrEmpty(str) && counter >= 0)
+            if (!string.IsNullOrEmpty(str) && counter >= 0)
             {
                 str += "_";
             }
@@ -123,7 +123,7 @@ namespace WebScrapper
             {
                 return str.Substring(0, index);
             }
-            return String.Empty;
+            return string.Empty;
         }
         /// <summary>
         /// Gets the last counter.

@@ -7,7 +7,7 @@ namespace WebScrapper.Browsing
 	public static class Extensions
 	{
 		/// <summary>
-		/// Reads the key at slot idx of the dictionary's private entries array by reflection. When
+		/// Reads the key at slot idx of the dictionary's private entries (Mono: _entries) array by reflection. When
 		/// that field is absent, it reads a keySlots array instead.
 		/// </summary>
 		public static TKey KeyByIndex<TKey, TValue>(
@@ -16,6 +16,7 @@ namespace WebScrapper.Browsing
 			Type t = typeof(Dictionary<TKey, TValue>);
 			FieldInfo fi = t.GetField("entries",
 				BindingFlags.NonPublic | BindingFlags.Instance);
+			fi = fi ?? t.GetField("_entries", BindingFlags.NonPublic | BindingFlags.Instance);
 			if (fi != null)
 			{
 				var entry = ((Array)fi.GetValue(dict)).GetValue(idx);
