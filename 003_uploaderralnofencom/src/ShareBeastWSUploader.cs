@@ -24,7 +24,7 @@ namespace uploader.ralnofen.com
             WebScrapper.Scrapper s = new WebScrapper.Scrapper();
             string script = "SetResult('Web', Download('http://www.sharebeast.com/?op=ajaxUpload'));";
             script = script + "SetResult('upload_type','file');";
-            script = script + "SetResult('uid','" + s.Encode(uid) + "');";
+            script = script + "SetResult('UID','" + s.Encode(uid) + "');";
             script = script + "SetResult('TOS','1');";
             script = script + "SetResult('UploadUrl',TagMatchSingle(GetResult('Web'),'name=\"file\"','action=\"','\"'));";
             script = script + "SetResult('UploadUrl2',Format('{0}{1}&js_on=1&utype=anon&upload_type=file',GetResult('UploadUrl'),GetResult('UID')));";
