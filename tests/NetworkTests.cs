@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -23,10 +22,7 @@ namespace WebScrapper.Tests
 
         public LocalServer()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = StandIn.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             listener.Prefixes.Add(Url);
             listener.Start();

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -18,10 +17,7 @@ namespace WebScrapper.Tests
             foreach (string old in Directory.GetFiles(images, "*.png"))
                 File.Delete(old);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = StandIn.FreePort();
             ProcessStartInfo start = new ProcessStartInfo("bash", "run-site") { WorkingDirectory = site, UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = port.ToString();
             Process server = Process.Start(start);

@@ -18,10 +18,7 @@ namespace WebScrapper.Tests
 
         public StandIn()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             process = Process.Start(new ProcessStartInfo("python3", "stubs/web.py " + port)
             {
                 WorkingDirectory = Root,
@@ -31,6 +28,15 @@ namespace WebScrapper.Tests
             // It prints its address once its certificate authority is made and it listens.
             process.StandardOutput.ReadLine();
             Proxy = "http://127.0.0.1:" + port;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private static string FindRoot()
