@@ -143,6 +143,13 @@ class Site(http.server.BaseHTTPRequestHandler):
         SESSIONS[session] = user
         return 'SESSID=%s; Domain=.%s; Path=/' % (session, domain)
 
+    def sign_in(self, user_field, password_field, page='<html><body>Welcome</body></html>'):
+        """Signs in with the form's pair: the page and the session, or an error and no session."""
+        cookie = self.login(self.form.get(user_field), self.form.get(password_field), self.site)
+        if not cookie:
+            return self.reply('<html><body>Wrong user name or password</body></html>', 403)
+        self.reply(page, 200, cookie)
+
     def signed_in(self):
         cookies = dict(c.strip().partition('=')[::2] for c in self.headers.get('Cookie', '').split(';'))
         return cookies.get('SESSID') in SESSIONS
@@ -324,9 +331,7 @@ class Site(http.server.BaseHTTPRequestHandler):
 
     def site_filefactory_com(self):
         if self.tunnel and self.command == 'POST':
-            cookie = self.login(self.form.get('email'), self.form.get('password'), self.site)
-            return self.reply('<html><body>%s</body></html>' % ('Welcome' if cookie else 'Sign in failed'),
-                              200 if cookie else 403, cookie)
+            return self.sign_in('email', 'password')
         if self.url.path == '/upload.php' and self.behind_login():
             if 'uploadFile' not in self.files or self.form.get('redirect') != '1':
                 return self.reply('upload refused', 403)
@@ -336,11 +341,9 @@ class Site(http.server.BaseHTTPRequestHandler):
 
     def site_hotfile_com(self):
         if self.url.path == '/login.php' and self.tunnel:
-            cookie = self.login(self.form.get('user'), self.form.get('pass'), self.site)
-            if not cookie:
-                return self.reply('<html><body>Wrong user name or password</body></html>', 403)
-            return self.reply('<html><body><form action="http://u%d.hotfile.com/upload.cgi?tmp=%s" method="post" '
-                              'enctype="multipart/form-data"></form></body></html>' % (random.randint(1, 20), issue()), 200, cookie)
+            return self.sign_in('user', 'pass', '<html><body><form action="http://u%d.hotfile.com/upload.cgi?tmp=%s" '
+                                'method="post" enctype="multipart/form-data"></form></body></html>'
+                                % (random.randint(1, 20), issue()))
         if self.url.path == '/upload.cgi' and self.behind_login():
             if self.query.get('tmp') not in ISSUED or 'uploads[]' not in self.files or self.form.get('iagree') != 'checked':
                 return self.reply('upload refused', 403)
@@ -351,9 +354,7 @@ class Site(http.server.BaseHTTPRequestHandler):
     def site_mediafire_com(self):
         path, query = self.url.path, self.query
         if path == '/dynamic/login.php':
-            cookie = self.login(self.form.get('login_email'), self.form.get('login_pass'), self.site)
-            return self.reply('<html><body>%s</body></html>' % ('Welcome' if cookie else 'Login failed'),
-                              200 if cookie else 403, cookie)
+            return self.sign_in('login_email', 'login_pass')
         if path == '/myfiles.php' and self.behind_login():
             return self.reply('<html><script>var token = "%s";</script></html>' % secrets.token_hex(72))
         if path == '/basicapi/uploaderconfiguration.php' and self.behind_login():
@@ -377,11 +378,8 @@ class Site(http.server.BaseHTTPRequestHandler):
 
     def site_rapidgator_net(self):
         if self.url.path == '/auth/login' and self.tunnel:
-            cookie = self.login(self.form.get('LoginForm[email]'), self.form.get('LoginForm[password]'), self.site)
-            if not cookie:
-                return self.reply('<html><body>Wrong e-mail or password</body></html>', 403)
-            return self.reply('<script>var form_url = "http://s1.rapidgator.net/?r=upload&X-Progress-ID=";</script>',
-                              200, cookie)
+            return self.sign_in('LoginForm[email]', 'LoginForm[password]',
+                                '<script>var form_url = "http://s1.rapidgator.net/?r=upload&X-Progress-ID=";</script>')
         route = self.query.get('r')
         if route == 'upload' and self.behind_login():
             uuid = self.query.get('X-Progress-ID', '')
@@ -399,9 +397,7 @@ class Site(http.server.BaseHTTPRequestHandler):
     def site_slingfile_com(self):
         path = self.url.path
         if path == '/login':
-            cookie = self.login(self.form.get('f_user'), self.form.get('f_password'), self.site)
-            return self.reply('<html><body>%s</body></html>' % ('Welcome' if cookie else 'Wrong user or password'),
-                              200 if cookie else 403, cookie)
+            return self.sign_in('f_user', 'f_password')
         if path in ('', '/') and self.host == 'slingfile.com':
             if not self.signed_in():
                 return self.reply('<html><body><form action="/login" method="post"></form></body></html>')
