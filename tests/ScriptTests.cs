@@ -89,6 +89,8 @@ namespace WebScrapper.Tests
         [InlineData("If(Split('a,x', ','), '=', 'A', 'yes', 'no')", "no")]
         [InlineData("IfParam(Split('a,x', ','), '=', 'A', 'yes', 'no')", "yes")]
         [InlineData("IfParam(Split('a,x', ','), '!=', 'A', 'yes', 'no')", "no")]
+        [InlineData("If(Replace('abc', 'b', 'X'), '=', 'aXc', Format('{0}!', 'yes'), 'no')", "yes!")]
+        [InlineData("IfParam(Replace('abc', 'b', 'X'), '=', Replace('aXC', 'C', 'c'), 'yes', 'no')", "yes")]
         [InlineData("If('first', '=', 'x')", "first")]
         [InlineData("Exit('done'); Replace('a', 'a', 'later')", "done")]
         [InlineData("Replace(Exit('done'), 'd', 'x'); Replace('a', 'a', 'later')", "")]

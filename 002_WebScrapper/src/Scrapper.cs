@@ -251,6 +251,16 @@ namespace WebScrapper
                     int j = 0;
                     foreach (ParserObject obj2 in obj.Childs)
                     {
+                        // Each child, IF and IFPARAM ones too, gets keys of the form prefix_0_i. For
+                        // top-level prefix "0" the children are "0_0_0", "0_0_1", …, and their own
+                        // children nest one level deeper, so keys are unique across the tree.
+                        p = prefixCount;
+                        if (!string.IsNullOrEmpty(p))
+                        {
+                            p = p + "_";
+                        }
+                        p = p + (i).ToString();
+                        i++;
                         if (isif || isifparam)
                         {
                             // Children are evaluated strictly in order. The comparison word (child
@@ -272,8 +282,7 @@ namespace WebScrapper
                             else if (j == 3)
                             {
                                 // Only the chosen branch is evaluated, so commands in the other
-                                // branch never run: no downloads, no SETRESULT. Both branches get
-                                // the same prefix p rather than an indexed one.
+                                // branch never run: no downloads, no SETRESULT.
                                 if (result)
                                 {
                                     StringParameter temp = DepthFirst(obj2, p);
@@ -357,16 +366,6 @@ namespace WebScrapper
                             continue;
                         }
 
-                        // Ordinary children get keys of the form prefix_0_i. For top-level prefix
-                        // "0" the children are "0_0_0", "0_0_1", …, and their own children nest
-                        // one level deeper, so keys are unique across the tree.
-                        p = prefixCount;
-                        if (!string.IsNullOrEmpty(p))
-                        {
-                            p = p + "_";
-                        }
-                        p = p + (i).ToString();
-                        i++;
                         // Once EXIT has set ForceExit, every remaining sibling is skipped.
                         // Returning null makes the parent drop this subtree, and the null
                         // propagates upward.
