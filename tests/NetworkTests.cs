@@ -160,6 +160,8 @@ namespace WebScrapper.Tests
             string file = Path.Combine(folder, "up.bin");
             File.WriteAllBytes(file, new byte[] { 0, 1, 2, 200, 255, 10, 13 });
             string fileText = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(file));
+            File.WriteAllText(Path.Combine(folder, "two.txt"), "second");
+            string files = "Split('" + file + "," + Path.Combine(folder, "two.txt") + "', ',')";
             Scrapper s = new Scrapper();
 
             foreach (string command in new[] { "UploadFile", "UploadFileDouble" })
@@ -169,11 +171,22 @@ namespace WebScrapper.Tests
                 Assert.Contains("name=\"tos\"\r\n\r\n1\r\n", server.Last);
                 Assert.Contains("name=\"file_0\"; filename=\"up.bin\"", server.Last);
                 Assert.Contains("\r\n\r\n" + fileText + "\r\n", server.Last);
+
+                Assert.Equal(new[] { "ok", "ok" }, s.Multiple(command + "('" + server.Url + "up', Split('f1,f2', ','), " + files + ", '', '')"));
+                Assert.Contains("name=\"f1\"; filename=\"up.bin\"", server.Received[server.Received.Count - 2]);
+                Assert.Contains("\r\n\r\n" + fileText + "\r\n", server.Received[server.Received.Count - 2]);
+                Assert.Contains("name=\"f2\"; filename=\"two.txt\"", server.Last);
+                Assert.Contains("\r\n\r\nsecond\r\n", server.Last);
             }
 
             s.Single("UploadFileNameless('" + server.Url + "up', '" + file + "')");
             Assert.Contains("name=\"file\"; filename=\"up.bin\"", server.Last);
             Assert.Contains("\r\n\r\n" + fileText + "\r\n", server.Last);
+
+            Assert.Equal(new[] { "ok", "ok" }, s.Multiple("UploadFileNameless('" + server.Url + "up', " + files + ")"));
+            Assert.Contains("filename=\"up.bin\"", server.Received[server.Received.Count - 2]);
+            Assert.Contains("name=\"file\"; filename=\"two.txt\"", server.Last);
+            Assert.Contains("\r\n\r\nsecond\r\n", server.Last);
         }
     }
 }

@@ -1387,8 +1387,8 @@ namespace WebScrapper
                             {
                                 // populate all the files
                                 result2.Parameter = string.Empty;
-                                string[] filekeys = StringOps.Sanitize(output[1].Parameter).Split(new char[] { ',' });
-                                string[] files = StringOps.Sanitize(output[2].Parameter).Split(new char[] { ',' }); ;
+                                string[] filekeys = output[1].SubParameters.ConvertAll(StringOps.Sanitize).ToArray();
+                                string[] files = output[2].SubParameters.ConvertAll(StringOps.Sanitize).ToArray();
 
                                 if (filekeys != null && filekeys.Length > 0)
                                 {
@@ -1443,7 +1443,7 @@ namespace WebScrapper
                                 {
                                     // populate all the files
                                     result2.Parameter = string.Empty;
-                                    string[] files = StringOps.Sanitize(output[1].Parameter).Split(new char[] { ',' });
+                                    string[] files = output[1].SubParameters.ToArray();
 
                                     if (files != null && files.Length > 0)
                                     {
@@ -1515,8 +1515,8 @@ namespace WebScrapper
                             {
                                 // populate all the files
                                 result2.Parameter = string.Empty;
-                                string[] filekeys = StringOps.Sanitize(output[1].Parameter).Split(new char[] { ',' });
-                                string[] files = StringOps.Sanitize(output[2].Parameter).Split(new char[] { ',' }); ;
+                                string[] filekeys = output[1].SubParameters.ConvertAll(StringOps.Sanitize).ToArray();
+                                string[] files = output[2].SubParameters.ConvertAll(StringOps.Sanitize).ToArray();
 
                                 if (filekeys != null && filekeys.Length > 0)
                                 {
