@@ -418,7 +418,11 @@ namespace WebScrapper.String
 				memoryStream.Position = 0;
 				using (var gZipStream = new GZipStream(memoryStream, CompressionMode.Decompress))
 				{
-					gZipStream.Read(buffer, 0, buffer.Length);
+					int offset = 0, cnt;
+					while (offset < buffer.Length && (cnt = gZipStream.Read(buffer, offset, buffer.Length - offset)) != 0)
+					{
+						offset += cnt;
+					}
 				}
 
 				return Encoding.UTF8.GetString(buffer);
