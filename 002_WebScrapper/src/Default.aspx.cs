@@ -71,7 +71,7 @@ namespace WebScrapper
                 {
                     baseUrl = baseUrl.Replace(HttpContext.Current.Request.Url.Query, string.Empty);
                 }
-                return baseUrl.Replace(HttpContext.Current.Request.Url.AbsolutePath, string.Empty) + (HttpContext.Current.Request.ApplicationPath == "/" ? "" : HttpContext.Current.Request.ApplicationPath) + "/";
+                return baseUrl.Substring(0, baseUrl.Length - HttpContext.Current.Request.Url.AbsolutePath.Length) + (HttpContext.Current.Request.ApplicationPath == "/" ? "" : HttpContext.Current.Request.ApplicationPath) + "/";
             }
         }
         
@@ -92,11 +92,11 @@ namespace WebScrapper
 
                     //Get list for href
                     linkList = doc.DocumentNode.SelectNodes("//div[@id='divAnchors']//a")
-                                 .Select(x => x.Attributes["href"].Value).ToList();
+                                 ?.Select(x => x.GetAttributeValue("href", "")).ToList();
 
                     //Get list for inner text
                     textList = doc.DocumentNode.SelectNodes("//div[@id='divAnchors']//a")
-                                 .Select(x => x.InnerText).ToList();
+                                 ?.Select(x => x.InnerText).ToList();
                 }
             }
         }
@@ -115,21 +115,23 @@ namespace WebScrapper
                 if (boolVal)
                 {
                     //Get list images source
-                    imagesList = doc.DocumentNode.SelectNodes("//div[@id='divImage']//img")
-                                   .Select(x => x.Attributes["src"].Value).ToList();
+                    imagesList = doc.DocumentNode.SelectNodes("//div[@id='divImage']//img[@src]")
+                                   ?.Select(x => x.Attributes["src"].Value).ToList();
 
                     //Get list for alt text
-                    altTextList = doc.DocumentNode.SelectNodes("//div[@id='divImage']//img")
-                                 .Select(x => x.GetAttributeValue("alt", "")).ToList();
+                    altTextList = doc.DocumentNode.SelectNodes("//div[@id='divImage']//img[@src]")
+                                 ?.Select(x => x.GetAttributeValue("alt", "")).ToList();
                 }
                 if (imagesList != null)
                 {
                     foreach (var imgUrl in imagesList)
                     {
                         var newUri = new Uri(BaseUrl + imgUrl);
-                        var webClient = new WebClient();
-                        var filePath = Server.MapPath("~/DownloadImages/" + Path.GetFileName(BaseUrl + imgUrl));
-                        webClient.DownloadFile(newUri, filePath);
+                        using (var webClient = new WebClient())
+                        {
+                            var filePath = Server.MapPath("~/DownloadImages/" + Path.GetFileName(BaseUrl + imgUrl));
+                            webClient.DownloadFile(newUri, filePath);
+                        }
                     }
                 }
             }
@@ -148,7 +150,7 @@ namespace WebScrapper
                 if (node != null)
                 {
                     //Inner text of those nodes
-                    sourceText = node.Select(x => x.InnerText).ToString();
+                    sourceText = string.Concat(node.Select(x => x.InnerText));
 
                     //Get text of the paragraphs inside divs whose class equals demoText
                     textList = node.Descendants("p").Select(x => x.InnerText).ToList();
@@ -169,7 +171,7 @@ namespace WebScrapper
                 if (node != null)
                 {
                     //Inner html of those nodes
-                    sourceText = node.Select(x => x.InnerHtml).ToString();
+                    sourceText = string.Concat(node.Select(x => x.InnerHtml));
 
                     //Get text of the paragraphs inside divs whose class contains demoText1 or demoText2
                     textList = node.Descendants("p").Select(x => x.InnerText).ToList();
