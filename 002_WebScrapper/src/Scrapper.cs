@@ -1168,7 +1168,7 @@ namespace WebScrapper
                                 count++;
                                 prefixCount = prefix + "_" + (count);
                                 // get the folder
-                                string referer2 = StringOps.Sanitize(output[1].Parameter);
+                                string folder = StringOps.Sanitize(output[1].Parameter);
 
                                 if (string.IsNullOrEmpty(StringOps.Sanitize(output[0].Parameter)) && output[0].SubParameters.Count > 0)
                                 {
@@ -1176,7 +1176,7 @@ namespace WebScrapper
 
                                     foreach (string outer in output[0].SubParameters)
                                     {
-                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), referer2)));
+                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), folder)));
                                     }
 
                                     return result2;
@@ -1193,9 +1193,9 @@ namespace WebScrapper
                                 count++;
                                 prefixCount = prefix + "_" + (count);
                                 // get the folder
-                                string referer2 = StringOps.Sanitize(output[1].Parameter);
+                                string folder = StringOps.Sanitize(output[1].Parameter);
                                 // get the referer
-                                string postdata = StringOps.Sanitize(output[2].Parameter);
+                                string referer = StringOps.Sanitize(output[2].Parameter);
 
                                 if (string.IsNullOrEmpty(StringOps.Sanitize(output[0].Parameter)) && output[0].SubParameters.Count > 0)
                                 {
@@ -1203,13 +1203,13 @@ namespace WebScrapper
 
                                     foreach (string outer in output[0].SubParameters)
                                     {
-                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), referer2, postdata)));
+                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), folder, referer)));
                                     }
 
                                     return result2;
                                 }
 
-                                result2.Parameter = StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(output[0].Parameter), referer2, postdata));
+                                result2.Parameter = StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(output[0].Parameter), folder, referer));
                                 return result2;
                             }
                             else if (output.Count == 4)
@@ -1220,11 +1220,11 @@ namespace WebScrapper
                                 count++;
                                 prefixCount = prefix + "_" + (count);
                                 // get the folder
-                                string referer2 = StringOps.Sanitize(output[1].Parameter);
+                                string folder = StringOps.Sanitize(output[1].Parameter);
                                 // get the post data
                                 string postdata = StringOps.Sanitize(output[2].Parameter);
                                 // get the referer
-                                string useragent = StringOps.Sanitize(output[3].Parameter);
+                                string referer = StringOps.Sanitize(output[3].Parameter);
 
                                 if (string.IsNullOrEmpty(StringOps.Sanitize(output[0].Parameter)) && output[0].SubParameters.Count > 0)
                                 {
@@ -1232,13 +1232,13 @@ namespace WebScrapper
 
                                     foreach (string outer in output[0].SubParameters)
                                     {
-                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), referer2, postdata, useragent)));
+                                        result2.SubParameters.Add(StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(outer), folder, postdata, referer)));
                                     }
 
                                     return result2;
                                 }
 
-                                result2.Parameter = StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(output[0].Parameter), referer2, postdata, useragent));
+                                result2.Parameter = StringOps.UnSanitize(this.DownloadFile(StringOps.Sanitize(output[0].Parameter), folder, postdata, referer));
                                 return result2;
                             }
                             else
