@@ -851,8 +851,7 @@ namespace WebScrapper
                                 result.Parameter = string.Empty;
                                 foreach (string outer in output[0].SubParameters)
                                 {
-                                    string whatever = GetResult(StringOps.Sanitize(outer));
-                                    result.SubParameters.Add(whatever);
+                                    result.SubParameters.Add(GetResult(StringOps.Sanitize(outer)));
                                 }
 
                                 return result;
@@ -860,8 +859,7 @@ namespace WebScrapper
 
                             // Only the stored value's parameter or first sub-parameter is
                             // returned, so a stored list is reduced to one element.
-                            string whatever1 = GetResult(StringOps.Sanitize(output[0].Parameter));
-                            result.Parameter = whatever1;
+                            result.Parameter = GetResult(StringOps.Sanitize(output[0].Parameter));
                             return result;
                         }
                     case "LENGTH":
@@ -916,16 +914,16 @@ namespace WebScrapper
                                 int variableIndex = 0;
                                 foreach (string variable in variables)
                                 {
-                                    string couent = string.Empty;
+                                    string value = string.Empty;
                                     if (variableIndex < output[1].SubParameters.Count)
                                     {
-                                        couent = output[1].SubParameters[variableIndex];
+                                        value = output[1].SubParameters[variableIndex];
                                     }
 
                                     SetResult(variable.Trim(),
                                         new StringParameter
                                         {
-                                            Parameter = couent
+                                            Parameter = value
                                         });
                                     variableIndex++;
                                 }
@@ -978,14 +976,14 @@ namespace WebScrapper
                                 result.Parameter = string.Empty;
                                 foreach (string outer in output[0].SubParameters)
                                 {
-                                    string whatever = this.StripHtml(StringOps.Sanitize(outer));
-                                    result.SubParameters.Add(StringOps.UnSanitize(whatever));
+                                    string stripped = this.StripHtml(StringOps.Sanitize(outer));
+                                    result.SubParameters.Add(StringOps.UnSanitize(stripped));
                                 }
                             }
                             else
                             {
-                                string whatever = this.StripHtml(StringOps.Sanitize(output[0].Parameter));
-                                result.Parameter = StringOps.UnSanitize(whatever);
+                                string stripped = this.StripHtml(StringOps.Sanitize(output[0].Parameter));
+                                result.Parameter = StringOps.UnSanitize(stripped);
                             }
 
                             if (result.SubParameters.Count == 1)
@@ -1012,8 +1010,8 @@ namespace WebScrapper
                                 foreach (string outer in output[0].SubParameters)
                                 {
                                     // extract all the matches
-                                    string[] whatever = this.RegexMultiple(StringOps.Sanitize(outer), StringOps.Sanitize(output[1].GetParamOrFirstChild()));
-                                    foreach (string s in whatever)
+                                    string[] matches = this.RegexMultiple(StringOps.Sanitize(outer), StringOps.Sanitize(output[1].GetParamOrFirstChild()));
+                                    foreach (string s in matches)
                                     {
                                         result.SubParameters.Add(StringOps.UnSanitize(s));
                                     }
@@ -1022,8 +1020,8 @@ namespace WebScrapper
                             else
                             {
                                 // extract all the matches
-                                string[] whatever = this.RegexMultiple(StringOps.Sanitize(output[0].Parameter), StringOps.Sanitize(output[1].GetParamOrFirstChild()));
-                                foreach (string s in whatever)
+                                string[] matches = this.RegexMultiple(StringOps.Sanitize(output[0].Parameter), StringOps.Sanitize(output[1].GetParamOrFirstChild()));
+                                foreach (string s in matches)
                                 {
                                     result.SubParameters.Add(StringOps.UnSanitize(s));
                                 }
@@ -1570,14 +1568,14 @@ namespace WebScrapper
                                 result2.Parameter = string.Empty;
                                 foreach (string outer in output[0].SubParameters)
                                 {
-                                    string whatever = StringOps.Sanitize(outer).Replace(StringOps.Sanitize(output[1].Parameter), StringOps.Sanitize(output[2].Parameter));
-                                    result2.SubParameters.Add(StringOps.UnSanitize(whatever));
+                                    string replaced = StringOps.Sanitize(outer).Replace(StringOps.Sanitize(output[1].Parameter), StringOps.Sanitize(output[2].Parameter));
+                                    result2.SubParameters.Add(StringOps.UnSanitize(replaced));
                                 }
                             }
                             else
                             {
-                                string whatever = StringOps.Sanitize(output[0].Parameter).Replace(StringOps.Sanitize(output[1].Parameter), StringOps.Sanitize(output[2].Parameter));
-                                result2.Parameter = StringOps.UnSanitize(whatever);
+                                string replaced = StringOps.Sanitize(output[0].Parameter).Replace(StringOps.Sanitize(output[1].Parameter), StringOps.Sanitize(output[2].Parameter));
+                                result2.Parameter = StringOps.UnSanitize(replaced);
                             }
 
                             if (result2.SubParameters.Count == 1)
@@ -1616,14 +1614,14 @@ namespace WebScrapper
                                     // Each template follows string.Format rules: a placeholder
                                     // such as {3} beyond the supplied arguments, or a lone brace,
                                     // throws FormatException.
-                                    string whatever = string.Format(StringOps.Sanitize(outer), formatParams.ToArray());
-                                    result2.SubParameters.Add(StringOps.UnSanitize(whatever));
+                                    string formatted = string.Format(StringOps.Sanitize(outer), formatParams.ToArray());
+                                    result2.SubParameters.Add(StringOps.UnSanitize(formatted));
                                 }
                             }
                             else
                             {
-                                string whatever = string.Format(StringOps.Sanitize(output[0].Parameter), formatParams.ToArray());
-                                result2.Parameter = StringOps.UnSanitize(whatever);
+                                string formatted = string.Format(StringOps.Sanitize(output[0].Parameter), formatParams.ToArray());
+                                result2.Parameter = StringOps.UnSanitize(formatted);
                             }
 
                             if (result2.SubParameters.Count == 1)

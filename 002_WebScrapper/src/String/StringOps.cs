@@ -77,9 +77,9 @@ namespace WebScrapper.String
 				if (endMatch == -1)
 					break;
 
-				string foreach_ = webContent.Substring(startMatch + finder.Length, endMatch - startMatch - finder.Length);
+				string match = webContent.Substring(startMatch + finder.Length, endMatch - startMatch - finder.Length);
 
-				results.Add(foreach_);
+				results.Add(match);
 
 				startMatch = webContent.IndexOf(finder, endMatch + tagEnd.Length, StringComparison.CurrentCultureIgnoreCase);
 			}
@@ -163,9 +163,9 @@ namespace WebScrapper.String
 				if (endMatch == -1)
 					break;
 
-				string foreach_ = webContent.Substring(startMatch + finder.Length, endMatch - startMatch - finder.Length);
+				string match = webContent.Substring(startMatch + finder.Length, endMatch - startMatch - finder.Length);
 
-				results.Add(foreach_);
+				results.Add(match);
 
 				startMatch = webContent.IndexOf(finder, endMatch + tagEnd.Length, StringComparison.CurrentCultureIgnoreCase);
 			}
