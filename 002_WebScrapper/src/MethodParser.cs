@@ -84,7 +84,6 @@ namespace WebScrapper
 
 						string[] literals = GetLiteralsEscapeQuoteDouble(sub);
 
-						int k = 0;
 						foreach (var literal in literals)
 						{
 							if (literal.StartsWith("'")
@@ -100,8 +99,6 @@ namespace WebScrapper
 								List<ParserObject> childs = InnerParser(literal);
 								current.Childs.AddRange(childs);
 							}
-
-							k++;
 						}
 
 						// Jump to the matching ')'. The loop increment then steps past it, so a
@@ -143,11 +140,8 @@ namespace WebScrapper
 			for (int i = 0; i < literals.Length; i++)
 			{
 				char? before = null;
-				char? after = null;
 				if (i != 0)
 					before = literals[i - 1];
-				if (i != (literals.Length - 1))
-					after = literals[i + 1];
 
 				char c = literals[i];
 

@@ -109,7 +109,7 @@ namespace WebScrapper
             if (result != null && result.Length > 0)
             {
                 IsRunning = false;
-                return (string)result[0];
+                return result[0];
             }
 
             IsRunning = false;
@@ -285,16 +285,14 @@ namespace WebScrapper
                                 // branch never run: no downloads, no SETRESULT.
                                 if (result)
                                 {
-                                    StringParameter temp = DepthFirst(obj2, p);
-                                    return temp;
+                                    return DepthFirst(obj2, p);
                                 }
                             }
                             else if (j == 4)
                             {
                                 if (!result)
                                 {
-                                    StringParameter temp = DepthFirst(obj2, p);
-                                    return temp;
+                                    return DepthFirst(obj2, p);
                                 }
                             }
                             else if (j == 1)
@@ -2102,8 +2100,7 @@ namespace WebScrapper
             if (string.IsNullOrEmpty(url))
                 return string.Empty;
 
-            string result = webClient.DownloadString(url);
-            return result;
+            return webClient.DownloadString(url);
         }
 
         protected string DownloadAjax(string url)
@@ -2111,8 +2108,7 @@ namespace WebScrapper
             if (string.IsNullOrEmpty(url))
                 return string.Empty;
 
-            string result = webClient.DownloadAjax(url);
-            return result;
+            return webClient.DownloadAjax(url);
         }
 
         protected string DownloadFile(string url, string folder)
@@ -2120,8 +2116,7 @@ namespace WebScrapper
             if (string.IsNullOrEmpty(url))
                 return string.Empty;
 
-            string result = webClient.DownloadFile(url, folder, string.Empty);
-            return result;
+            return webClient.DownloadFile(url, folder, string.Empty);
         }
 
         protected string DownloadFile(string url, string folder, string poststring, string referer)
@@ -2129,8 +2124,7 @@ namespace WebScrapper
             if (string.IsNullOrEmpty(url))
                 return string.Empty;
 
-            string result = webClient.DownloadFile(url, folder, poststring, referer);
-            return result;
+            return webClient.DownloadFile(url, folder, poststring, referer);
         }
 
         protected string DownloadFile(string url, string folder, string referer)
@@ -2138,8 +2132,7 @@ namespace WebScrapper
             if (string.IsNullOrEmpty(url))
                 return string.Empty;
 
-            string result = webClient.DownloadFile(url, folder, referer);
-            return result;
+            return webClient.DownloadFile(url, folder, referer);
         }
 
         /// <summary>
@@ -2156,8 +2149,7 @@ namespace WebScrapper
 
             if (methodtype == "POST")
             {
-                string result = webClient.PostPage(url, postdata);
-                return result;
+                return webClient.PostPage(url, postdata);
             }
             else
             {
@@ -2172,29 +2164,25 @@ namespace WebScrapper
                 {
                     newurl = newurl + "?" + postdata;
                 }
-                string result = webClient.DownloadString(newurl);
-                return result;
+                return webClient.DownloadString(newurl);
             }
         }
 
         protected string UploadString(string url, string method, string postdata)
         {
-            string result = webClient.UploadString(url, method, postdata);
-            return result;
+            return webClient.UploadString(url, method, postdata);
         }
 
         protected string UploadFile(string url, string filekey, string file, System.Collections.Specialized.NameValueCollection nvc)
         {
-            string result = webClient.UploadFilesToRemoteUrlSingle(url, filekey, file, nvc);
-            return result;
+            return webClient.UploadFilesToRemoteUrlSingle(url, filekey, file, nvc);
         }
 
         protected string UploadFileNameless(string url, string file)
         {
             // The response bytes are decoded as ASCII, so non-ASCII content comes back with
             // replacement characters.
-            string result = Encoding.ASCII.GetString(webClient.UploadFile(url, file));
-            return result;
+            return Encoding.ASCII.GetString(webClient.UploadFile(url, file));
         }
 
         protected string UploadFileDouble(string url, string filekey, string file, System.Collections.Specialized.NameValueCollection nvc)
@@ -2203,8 +2191,7 @@ namespace WebScrapper
             // an empty string as its final argument.
             Dictionary<string, string> files = new Dictionary<string, string>();
             files.Add(filekey, file);
-            string result = webClient.UploadFilesToRemoteUrlDouble(url, files, nvc, string.Empty);
-            return result;
+            return webClient.UploadFilesToRemoteUrlDouble(url, files, nvc, string.Empty);
         }
 
         public string[] TagMatch(string webContent, string tagStart, string tagEnd)

@@ -289,9 +289,7 @@ namespace WebScrapper.String
 				}
 			}
 
-			string s = content.Substring(start, (end - start) + 1);
-
-			return s;
+			return content.Substring(start, (end - start) + 1);
 		}
 
 		public static string SingleTagMatch(string content, string search, string endsearch)
@@ -324,9 +322,7 @@ namespace WebScrapper.String
 
 			string tag = GetTag(content, index);
 
-			string result = SingleTagMatch(tag, attributestart, attributeend);
-
-			return result;
+			return SingleTagMatch(tag, attributestart, attributeend);
 		}
 
 		#endregion
