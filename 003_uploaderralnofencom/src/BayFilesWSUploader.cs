@@ -6,18 +6,18 @@ namespace uploader.ralnofen.com
     {
         public string[] Upload(string userid, string password, string file)
         {
-            var m = new Scrapper();
+            var s = new Scrapper();
 
-            var y = @"SetResult('Web',Download('http://www.bayfiles.com/'));" +
-                @"SetResult('Web2',Download('http://api.bayfiles.com/v1/account/login/" + m.Encode(userid) + "/" + m.Encode(password) + "'));" +
+            var script = @"SetResult('Web',Download('http://www.bayfiles.com/'));" +
+                @"SetResult('Web2',Download('http://api.bayfiles.com/v1/account/login/" + s.Encode(userid) + "/" + s.Encode(password) + "'));" +
                 @"SetResult('Web3',Download('http://bayfiles.com/account/files'));" +
                 @"SetResult('SessionRaw',GetCookieHeader('http://www.bayfiles.com'));" +
                 @"SetResult('Session', Filter(Split(GetResult('SessionRaw'), '='), '1'));" +
                 @"SetResult('Web4',Download(Format('http://api.bayfiles.com/v1/file/uploadUrl?session={0}', GetResult('Session'))));" +
                 @"SetResult('UploadUrl',Replace(TagMatch(GetResult('Web4'), '""uploadUrl"":""', '""'), '\', ''));" +
-                @"Replace(TagMatch(UploadFileNameless(GetResult('UploadUrl'), '" + m.Encode(file) + @"'), '""downloadUrl"":""', '""'), '\', '');";
+                @"Replace(TagMatch(UploadFileNameless(GetResult('UploadUrl'), '" + s.Encode(file) + @"'), '""downloadUrl"":""', '""'), '\', '');";
 
-            return m.Multiple(y);
+            return s.Multiple(script);
         }
     }
 }

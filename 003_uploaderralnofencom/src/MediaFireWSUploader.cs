@@ -6,11 +6,11 @@ namespace uploader.ralnofen.com
     {
         public string[] Upload(string userid, string password, string file)
         {
-            var m = new Scrapper();
+            var s = new Scrapper();
 
-            var y = @"SetResult('Web',Download('http://www.mediafire.com/'));" +
+            var script = @"SetResult('Web',Download('http://www.mediafire.com/'));" +
                     "SetResult('Web2',Upload('http://www.mediafire.com/dynamic/login.php','POST','login_email=" +
-                    m.Encode(userid) + "&login_pass=" + m.Encode(password) + "&login_remember=on'));" +
+                    s.Encode(userid) + "&login_pass=" + s.Encode(password) + "&login_remember=on'));" +
                     "SetResult('Web3',Download('http://www.mediafire.com/myfiles.php'));" +
                     @"SetResult('Reg', RegexSingle(GetResult('Web3'),'[0-9a-fA-F]{144}'));" +
                     "SetResult('Web4',Download('http://www.mediafire.com/basicapi/uploaderconfiguration.php?'));" +
@@ -25,14 +25,14 @@ namespace uploader.ralnofen.com
                     @"SetResult('Web5', UploadFileNameless(Format('http://www.mediafire.com/douploadtoapi?" +
                     @"type={0}&ukey={1}&user={2}&filenum={3}&uploader={4}&MFULConfig={5}',GetResult('TYPE')," +
                     @"GetResult('UKey'),GetResult('User'),GetResult('FILENUM'),GetResult('UPLOADER')," +
-                    @"GetResult('MFUL')), '" + m.Encode(file) + @"'));" +
+                    @"GetResult('MFUL')), '" + s.Encode(file) + @"'));" +
                     @"SetResult('Web6', TagMatch(GetResult('Web5'), '<key>', '</key>'));" +
                     @"SetResult('Web7', Download(Format('http://www.mediafire.com/basicapi/pollupload.php?key={0}" +
                     @"&MFULConfig={1}', GetResult('Web6'), GetResult('MFUL'))));" +
                     @"Format('http://www.mediafire.com/?{0}', TagMatch(GetResult('Web7'), '<quickkey>', " +
                     @"'</quickkey>'));";
 
-            return m.Multiple(y);
+            return s.Multiple(script);
         }
     }
 }
